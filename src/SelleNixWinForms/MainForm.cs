@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static SelleNixWinForms.LORVOVIK;
+using LORVOVIK;
 
 namespace SelleNixWinForms
 {
