@@ -2266,7 +2266,6 @@ namespace SelleNixWinForms
             uint accCodeBaseStd = (code23 << 21) & 0xFFE00000;
             uint dontCareStd = (dontCareLowBits << 21) & 0xFFE00000;
             dontCareStd |= 0x0000FFFF;
-            dontCareStd &= ~0x00200000u;
             dontCareStd |= 0x00100000;
             accCode = accCodeBaseStd;
             accMask = dontCareStd;
