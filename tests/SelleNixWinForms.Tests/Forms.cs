@@ -23,3 +23,34 @@ namespace SelleNixWinForms.Tests
         public static string Status(MainForm form) => Get<ToolStripStatusLabel>(form, "statusLabel").Text;
     }
 }
+
+namespace SelleNixWinForms.Tests
+{
+    /// <summary>A main window with one port opened through its own Device and Controller boxes.</summary>
+    internal sealed class Session : System.IDisposable
+    {
+        public readonly MainForm Form = new MainForm();
+
+        public Session(int board, int port)
+        {
+            Forms.Call(Form, "CbDevice_DropDown", null!, System.EventArgs.Empty);
+            Forms.Get<ComboBox>(Form, "cbDevice").SelectedIndex = board;
+            Forms.Get<ComboBox>(Form, "cbController").SelectedIndex = port;
+            Forms.Click(Form, "btnOpen_Click");
+        }
+
+        public T Get<T>(string field) => Forms.Get<T>(Form, field);
+
+        public string Click(string handler)
+        {
+            Forms.Click(Form, handler);
+            return Forms.Status(Form);
+        }
+
+        public void Dispose()
+        {
+            Forms.Click(Form, "btnClose_Click");
+            Form.Dispose();
+        }
+    }
+}
