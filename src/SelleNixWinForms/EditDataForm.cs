@@ -22,20 +22,19 @@ namespace SelleNixWinForms
         public EditDataForm(string dataHex, int length)
         {
             DataHex = dataHex;
-            string[] parts = (dataHex ?? string.Empty).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            int count = Math.Max(0, Math.Min(length, 64));
-            int rows = Math.Max(1, (count + BytesPerRow - 1) / BytesPerRow);
+            string[] parts = dataHex.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            int rows = Math.Max(1, (length + BytesPerRow - 1) / BytesPerRow);
 
             // Window Setup
-            Text = $"Edit Data ({count} bytes)";
+            Text = $"Edit Data ({length} bytes)";
             ClientSize = new Size(20 + BytesPerRow * 35, 60 + rows * 30);
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;
 
-            txtBytes = new TextBox[count];
-            for (int i = 0; i < count; i++)
+            txtBytes = new TextBox[length];
+            for (int i = 0; i < length; i++)
             {
                 txtBytes[i] = new TextBox
                 {
