@@ -2167,16 +2167,16 @@ namespace SelleNixWinForms
         private void btnClose_Click(object? sender, EventArgs e)
         {
             StopStatusPolling();
-            // Polling is stopped before the handle is closed so that no background status call
-            // uses a closed handle.
+            // Polling is stopped before the handle is closed, and the handle is cleared under the
+            // lock, so that a poll already running sees it disconnected and uses no closed handle.
             if (_hPort != IntPtr.Zero)
             {
                 lock (_portIoLock)
                 {
                     LORVOVIK.BrataVanAPI.cnio_stop(_hPort);
                     LORVOVIK.BrataVanAPI.cnio_close(_hPort);
+                    _hPort = IntPtr.Zero;
                 }
-                _hPort = IntPtr.Zero;
                 
                 SetStatus("Disconnected.");
                 
