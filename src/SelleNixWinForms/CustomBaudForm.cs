@@ -171,7 +171,7 @@ namespace SelleNixWinForms
             int dy = 30;
 
             // Prop + Seg1 is bounded by 512 (nominal) or 256 (data).
-            uint propSegMax = (uint)(isDataBaud ? MaxDataSeg1 : MaxNominalSeg1);
+            uint propSegMax = isDataBaud ? MaxDataSeg1 : MaxNominalSeg1;
 
             lblPropSeg = new Label { Text = "Prop Seg (TQ):", Location = new Point(10, y + 3), AutoSize = true };
             txtPropSeg = new TextBox { Location = new Point(100, y), Width = 60, Text = PropSeg.ToString() };
@@ -359,7 +359,7 @@ namespace SelleNixWinForms
             double totalHz = (double)CanClockHz / ps;
             double bitRateHz = totalHz / totalTq;
             // One TQ is ps clock periods, so prescaler 1 at 80 MHz gives 12.5 ns.
-            double tqNs = ps * 1e9 / (double)CanClockHz;
+            double tqNs = ps * 1e9 / CanClockHz;
 
             lblCalcSjw.Text = $"SJW: {calcSjw} TQ";
             lblCalcCanBit.Text = $"CAN Bit: {totalTq} TQ";

@@ -970,22 +970,20 @@ namespace SelleNixWinForms
             e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
 
             Rectangle outer = new Rectangle(1, 1, this.btnBitRateHelp.Width - 3, this.btnBitRateHelp.Height - 3);
-            bool pressed = this._bitRateHelpPressed;
-            bool hover = this._bitRateHelpHover;
 
             Color startColor = Color.FromArgb(239, 243, 250);
             Color endColor = Color.FromArgb(223, 232, 245);
             Color borderColor = Color.FromArgb(129, 147, 178);
             Color textColor = Color.FromArgb(54, 87, 137);
 
-            if (hover)
+            if (this._bitRateHelpHover)
             {
                 startColor = Color.FromArgb(231, 238, 248);
                 endColor = Color.FromArgb(208, 222, 241);
                 borderColor = Color.FromArgb(103, 129, 170);
             }
 
-            if (pressed)
+            if (this._bitRateHelpPressed)
             {
                 startColor = Color.FromArgb(199, 214, 236);
                 endColor = Color.FromArgb(178, 198, 228);
@@ -1026,7 +1024,7 @@ namespace SelleNixWinForms
         /// Stores an absolute UTC tick deadline. A later call replaces the deadline rather than
         /// extending it. Values of zero or less leave any existing pause unchanged.
         /// </summary>
-        private void PauseStatusPolling(int milliseconds = 250)
+        private void PauseStatusPolling(int milliseconds = StatusPollCommandPauseMs)
         {
             if (milliseconds <= 0)
                 return;
@@ -1904,7 +1902,7 @@ namespace SelleNixWinForms
         {
             bool ext = chkExtended.Checked;
             int newMaxLength = ext ? 8 : 3;
-            uint newMax = (uint)(ext ? 0x1FFFFFFF : 0x7FF);
+            uint newMax = ext ? 0x1FFFFFFFu : 0x7FFu;
 
             txtTxId.MaxLength = newMaxLength;
             NormalizeHexText(txtTxId, newMaxLength, newMax);
@@ -2051,15 +2049,13 @@ namespace SelleNixWinForms
             chkRemote.Enabled = rtrSupported;
             if (!rtrSupported) chkRemote.Checked = false;
 
-            bool srrSupported = _isSrrCapable;
-            chkSelfReception.Enabled = srrSupported;
-            if (!srrSupported) chkSelfReception.Checked = false;
+            chkSelfReception.Enabled = _isSrrCapable;
+            if (!_isSrrCapable) chkSelfReception.Checked = false;
 
             // Update Length List dynamically
             if (_isFd)
             {
-                bool isActuallyFdFrame = chkTxFdFrame.Checked;
-                PopulateTxLength(isActuallyFdFrame);
+                PopulateTxLength(chkTxFdFrame.Checked);
             }
             else
             {
@@ -2201,8 +2197,7 @@ namespace SelleNixWinForms
                     return fdRangeStatus;
 
                 // Fallback for older firmware/drivers
-                int fdFallbackStatus = LORVOVIK.BrataVanAPI.cnio_set_filters_ex(_hPort, 0, 0x1FFFFFFFu);
-                return fdFallbackStatus;
+                return LORVOVIK.BrataVanAPI.cnio_set_filters_ex(_hPort, 0, 0x1FFFFFFFu);
             }
 
             BuildLegacyAccMaskFromRange(_filterFromId, _filterToId, out uint accCode, out uint accMask);
@@ -2642,8 +2637,7 @@ namespace SelleNixWinForms
 
         private void btnMessageCount_Click(object? sender, EventArgs e)
         {
-            int count = gridRx.Rows.Count;
-            SetStatus($"Message count: {count}");
+            SetStatus($"Message count: {gridRx.Rows.Count}");
         }
 
         /// <summary>
@@ -2960,8 +2954,7 @@ namespace SelleNixWinForms
                     int listCount = Math.Min(count, _devices.Length);
                     for (int i = 0; i < listCount; i++)
                     {
-                        string devStr = $"Board {i}";
-                        cbDevice.Items.Add(devStr);
+                        cbDevice.Items.Add($"Board {i}");
                     }
                 }
                 else
@@ -3069,8 +3062,7 @@ namespace SelleNixWinForms
             grpReceive.Enabled = isStarted;
             UpdateDataInputState();
             
-            bool isFd = rbFd.Checked;
-            grpTxFdOptions.Enabled = isFd;
+            grpTxFdOptions.Enabled = rbFd.Checked;
             UpdateTxOptionState();
             
             btnSend.Enabled = isStarted;
