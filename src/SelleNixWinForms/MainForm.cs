@@ -121,7 +121,7 @@ namespace SelleNixWinForms
         private IntPtr _hPort = IntPtr.Zero;
         private bool _isConnected => _hPort != IntPtr.Zero && _hPort != LORVOVIK.Constants.CNIO_INVALID_HANDLE_VALUE;
         
-        private int _customBoardType = 1; // 0 = FD custom masks, 1 = Classical BTR
+        private int _customBoardType = 1; // 1 = Classical BTR, 2 = FD segment timing (CustomBaudForm.BoardType)
         private string _customBtr0 = "00", _customBtr1 = "14";
         private uint _customNominalPrescaler = 1;
         private uint _customNominalProp = 31;
@@ -2243,12 +2243,12 @@ namespace SelleNixWinForms
                 dontCareLowBits = (dontCareLowBits << 1) | 1u;
                 rangeXor >>= 1;
             }
-            uint code23 = from & ~dontCareLowBits;
+            uint idCode = from & ~dontCareLowBits;
 
             if (useExtended)
             {
                 // Extended masks are ID(29) + tail flags.
-                uint accCodeBase = (code23 << 3) & 0xFFFFFFF8;
+                uint accCodeBase = (idCode << 3) & 0xFFFFFFF8;
                 uint dontCareExtended = (dontCareLowBits << 3) & 0xFFFFFFF8;
                 dontCareExtended |= 0x00000003;
                 dontCareExtended |= 0x00000004;
@@ -2258,7 +2258,7 @@ namespace SelleNixWinForms
             }
 
             // Standard mask aligns ID bits to bits 31..21.
-            uint accCodeBaseStd = (code23 << 21) & 0xFFE00000;
+            uint accCodeBaseStd = (idCode << 21) & 0xFFE00000;
             uint dontCareStd = (dontCareLowBits << 21) & 0xFFE00000;
             dontCareStd |= 0x0000FFFF;
             dontCareStd |= 0x00100000;
